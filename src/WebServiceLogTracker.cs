@@ -34,7 +34,7 @@ public class WebServiceLogTracker
             Directory.CreateDirectory(LogPath+"LogDataU\\");
         }
     }
-    public void ErrorLog(string e1,string e2)
+    public void ErrorLog(string e1,string e2 = null)
         {
             try
             {             
