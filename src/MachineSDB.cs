@@ -82,6 +82,7 @@ public class MachineSDB
                 _sCmd.Parameters.AddWithValue("@IP_ORDER_COMMENT", Paremeters.order_comment);
                 _sCmd.Parameters.AddWithValue("@IP_PATIENT_COMMENT", Paremeters.patient_comment);
                 _sCmd.Parameters.AddWithValue("@IP_RESULT_COMMENT", Paremeters.result_comment);
+                _sCmd.Parameters.Add("@OP_RESULT", SqlDbType.VarChar, 100).Direction = ParameterDirection.Output;
 
                 if (_sConn.State == ConnectionState.Closed)
                 {
@@ -102,8 +103,6 @@ public class MachineSDB
             // null, which falls into the outer catch.
             if (_sCmd.Parameters["@OP_RESULT"] != null)
             {
-                // No output parameter named @OP_RESULT is added above, so the indexer lookup
-                // throws and the outer catch returns that exception text.
                 if (_sCmd.Parameters["@OP_RESULT"].Value != null)
                 {
                     if (_sCmd.Parameters["@OP_RESULT"].Value.ToString() != string.Empty)
