@@ -35,11 +35,11 @@ public class MachineParseRawData
         string _ackMsg = string.Empty;
         try
         {
-            // Only the two-character sequence backslash-r is replaced, not a real carriage return,
-            // so lines ending in a real CR keep it until the trims below.
+            // The two-character sequence backslash-r becomes a line feed; the split then takes a real
+            // CR, LF or CR LF as the end of a line.
             HL7Message = Message.Replace("\\r", "\n"); //this represent if any \r came in the string it is treated as \n now
 
-            MessageArray = HL7Message.Split('\n'); // spliting the arrays line by line based on line 
+            MessageArray = HL7Message.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None); // spliting the arrays line by line based on line 
 
             //Get MSH Segment from the Message Array
             _msgACK = MessageArray[0].TrimStart('\n').TrimEnd('\n').TrimStart('\r').TrimEnd('\r').ToString(); //this removes extra \n or \r from the string
@@ -57,14 +57,14 @@ public class MachineParseRawData
             string[] _nteSeg = MessageArray[3].TrimStart('\n').TrimEnd('\n').TrimStart('\r').TrimEnd('\r').ToString().Split('|');
 
             // Save MSH ALL Message
-            _db.SaveMsgs(HL7Message, _messageType, _eventType, _msgId, _patId, _senderIp); // saving the raw data to DB
+            parseResponse = _db.SaveMsgs(HL7Message, _messageType, _eventType, _msgId, _patId, _senderIp); // saving the raw data to DB
 
-            // parseResponse is never assigned in this class, so this branch always answers AE, and
-            // any other message id returns an empty string.
+            // parseResponse is "S" when the message was stored, so this branch answers AA, else AE with
+            // the error text; any other message id returns an empty string.
             if (_msgId == "ADT")
             {
 
-                _log.ErrorLog("Message Type : _msgId", null);
+                _log.ErrorLog("Message Type : " + _msgId, null);
                 _log.ErrorLog("Parse Response : " + parseResponse, null);
                 if (parseResponse == "S")
                 {
@@ -107,9 +107,9 @@ public class MachineParseRawData
             string[] _mshSegment = _mshSeg.TrimStart('\n').TrimEnd('\n').ToString().Split('|'); // spliting the MSH segment from the array # statement should not split it per line.
             // Reply header swaps sender and receiver: fields 4 and 5 come before 2 and 3, and the
             // message type becomes ACK with the incoming trigger after the first caret. Field 9,
-            // the control id, is echoed both in the header and in MSA. Fewer than 13 fields lands
-            // in the catch.
-            _retResponse = _mshSegment[0] + "|" + _mshSegment[1] + "|" + _mshSegment[4] + "|" + _mshSegment[5] + "|" + _mshSegment[2] + "|" + _mshSegment[3] + "|" + _mshSegment[6] + "||ACK^" + _mshSegment[8].Split('^')[1] + "|" + _mshSegment[9] + "|" + _mshSegment[10] + "|" + _mshSegment[11] + "|" + _mshSegment[12] + '\r' + "MSA|" + _ackCode + "|" + _mshSegment[9] + "|" + _errDesc;
+            // the control id, is echoed both in the header and in MSA. Fewer than 12 fields lands
+            // in the catch; the optional field 12 may be missing.
+            _retResponse = _mshSegment[0] + "|" + _mshSegment[1] + "|" + _mshSegment[4] + "|" + _mshSegment[5] + "|" + _mshSegment[2] + "|" + _mshSegment[3] + "|" + _mshSegment[6] + "||ACK^" + _mshSegment[8].Split('^')[1] + "|" + _mshSegment[9] + "|" + _mshSegment[10] + "|" + _mshSegment[11] + "|" + (_mshSegment.Length > 12 ? _mshSegment[12] : "") + '\r' + "MSA|" + _ackCode + "|" + _mshSegment[9] + "|" + _errDesc;
 
         }
         catch (Exception ex)

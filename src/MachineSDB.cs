@@ -54,6 +54,7 @@ public class MachineSDB
 
         try
         {
+            _sCmd = null;
             // A result is saved only when both barcode and result value are non-empty; otherwise
             // no procedure runs.
             if (Paremeters.bill_no != "" && Paremeters.bill_no != null && Paremeters.result_value != "" && Paremeters.result_value != null)
@@ -88,19 +89,18 @@ public class MachineSDB
                 {
                     _sConn.Open();
                 }
-                // Execution errors are only logged here, so the output check below still runs and
-                // decides the response.
+                // Execution errors are logged here and passed on, so the outer catch answers their text.
                 try
                 { _sCmd.ExecuteNonQuery(); }
                 catch (Exception ex)
                 {
                     _log.ErrorLog("eMethod : 'PR_INS_UPD_LABCD' Procedure In 'PR_INS_UPD_LABCD' : Execution Block", "eDesc : " + ex.Message.ToString());
+                    throw;
                 }
             }
 
 
-            // When the barcode or result is empty, _sCmd is whatever the last call left, possibly
-            // null, which falls into the outer catch.
+            // When the barcode or result is empty, _sCmd is null, which falls into the outer catch.
             if (_sCmd.Parameters["@OP_RESULT"] != null)
             {
                 if (_sCmd.Parameters["@OP_RESULT"].Value != null)
@@ -149,11 +149,12 @@ public class MachineSDB
     #region Save MSG
 
     /// <summary>
-    /// Stores the raw message; failures are logged and swallowed, so the caller still sends an
-    /// acknowledgement.
+    /// Stores the raw message and returns "S"; failures are logged and their text returned, so the
+    /// caller still sends an acknowledgement.
     /// </summary>
-    public void SaveMsgs(string _oMsg, string _msgType, string _eventType, string _msgId, string _patId, string _senderIp)
+    public string SaveMsgs(string _oMsg, string _msgType, string _eventType, string _msgId, string _patId, string _senderIp)
     {
+        string _response = string.Empty;
         try
         {
             _sConn = new SqlConnection(_cString);
@@ -191,10 +192,12 @@ public class MachineSDB
             }
 
             _sCmd.ExecuteNonQuery();
+            _response = "S";
         }
         catch (Exception ex)
         {
             _log.ErrorLog("eMethod : 'SaveInboundMsgs' Procedure In 'PR_INS_HL7_MSG'", "eDesc : " + ex.Message);
+            _response = ex.Message;
         }
         finally
         {
@@ -205,6 +208,7 @@ public class MachineSDB
                 _sConn.Close();
             }
         }
+        return _response;
     }
 
     #endregion

@@ -127,7 +127,7 @@ public class Service : System.Web.Services.WebService
             da.Fill(dt);
             if (dt != null)
             {
-                if (dt.Rows.Count > 0)
+                if (dt.Rows.Count > 0 && dt.Rows[0]["MACHINE_ID"].ToString() == _macID)
                 {
                     bvalidate = true;
                 }
@@ -228,10 +228,15 @@ public class Service : System.Web.Services.WebService
         }
         catch (Exception e1)
         {
+            TraceLogU.ErrorLog("Error machine_Settings :  ", e1.ToString());
             return null;
         }
         finally
         {
+            if (con != null)
+            {
+                con.Close();
+            }
             con = null;
             cmd = null;
             da = null;
@@ -291,6 +296,10 @@ public class Service : System.Web.Services.WebService
         }
         finally
         {
+            if (con != null)
+            {
+                con.Close();
+            }
             con = null;
             cmd = null;
             da = null;
@@ -346,6 +355,10 @@ public class Service : System.Web.Services.WebService
         }
         finally
         {
+            if (con != null)
+            {
+                con.Close();
+            }
             con = null;
             cmd = null;
         }
@@ -392,6 +405,10 @@ public class Service : System.Web.Services.WebService
         }
         finally
         {
+            if (Conn != null)
+            {
+                Conn.Close();
+            }
             Conn = null;
             Cmd = null;
         }
@@ -429,6 +446,10 @@ public class Service : System.Web.Services.WebService
         }
         finally
         {
+            if (Conn != null)
+            {
+                Conn.Close();
+            }
             Conn = null;
             Cmd = null;
         }
@@ -475,6 +496,10 @@ public class Service : System.Web.Services.WebService
         }
         finally
         {
+            if (Conn != null)
+            {
+                Conn.Close();
+            }
             Conn = null;
             Cmd = null;
             Adp = null;
@@ -526,6 +551,10 @@ public class Service : System.Web.Services.WebService
         }
         finally
         {
+            if (Conn != null)
+            {
+                Conn.Close();
+            }
             Conn = null;
             Cmd = null;
             Adp = null;
@@ -564,6 +593,10 @@ public class Service : System.Web.Services.WebService
         }
         finally
         {
+            if (Conn != null)
+            {
+                Conn.Close();
+            }
             Conn = null;
             Cmd = null;
             Adp = null;
@@ -600,6 +633,10 @@ public class Service : System.Web.Services.WebService
         }
         finally
         {
+            if (Conn != null)
+            {
+                Conn.Close();
+            }
             Conn = null;
             Cmd = null;
             Adp = null;
@@ -647,6 +684,10 @@ public class Service : System.Web.Services.WebService
         }
         finally
         {
+            if (Conn != null)
+            {
+                Conn.Close();
+            }
             Conn = null;
             Cmd = null;
             Adp = null;
@@ -681,6 +722,10 @@ public class Service : System.Web.Services.WebService
         }
         finally
         {
+            if (con != null)
+            {
+                con.Close();
+            }
             con = null;
             Cmd = null;
             Adp = null;
@@ -719,6 +764,10 @@ public class Service : System.Web.Services.WebService
         }
         finally
         {
+            if (con != null)
+            {
+                con.Close();
+            }
             con = null;
             Cmd = null;
         }
@@ -772,6 +821,10 @@ public class Service : System.Web.Services.WebService
         }
         finally
         {
+            if (con != null)
+            {
+                con.Close();
+            }
             con = null;
             Cmd = null;
         }
@@ -814,6 +867,10 @@ public class Service : System.Web.Services.WebService
         }
         finally
         {
+            if (con != null)
+            {
+                con.Close();
+            }
             con = null;
             Cmd = null;
         }
@@ -846,6 +903,10 @@ public class Service : System.Web.Services.WebService
         }
         finally
         {
+            if (conn != null)
+            {
+                conn.Close();
+            }
             conn = null;
             cmd = null;
         }
@@ -877,6 +938,10 @@ public class Service : System.Web.Services.WebService
         }
         finally
         {
+            if (Conn != null)
+            {
+                Conn.Close();
+            }
             Conn = null;
             cmd = null;
         }
@@ -913,6 +978,10 @@ public class Service : System.Web.Services.WebService
         }
         finally
         {
+            if (con != null)
+            {
+                con.Close();
+            }
             con = null;
             cmd = null;
             Adp = null;
@@ -947,6 +1016,10 @@ public class Service : System.Web.Services.WebService
         }
         finally
         {
+            if (con != null)
+            {
+                con.Close();
+            }
             con = null;
             cmd = null;
             ds = null;
@@ -1011,6 +1084,10 @@ public class Service : System.Web.Services.WebService
         }
         finally
         {
+            if (con != null)
+            {
+                con.Close();
+            }
             con = null;
             cmd = null;
         }
@@ -1045,6 +1122,10 @@ public class Service : System.Web.Services.WebService
         }
         finally
         {
+            if (con != null)
+            {
+                con.Close();
+            }
             con = null;
             cmd = null;
             adp = null;
@@ -1082,6 +1163,10 @@ public class Service : System.Web.Services.WebService
         }
         finally
         {
+            if (con != null)
+            {
+                con.Close();
+            }
             con = null;
             cmd = null;
         }
@@ -1133,6 +1218,10 @@ public class Service : System.Web.Services.WebService
         }
         finally
         {
+            if (con != null)
+            {
+                con.Close();
+            }
             con = null;
             cmd = null;
         }
@@ -1169,6 +1258,10 @@ public class Service : System.Web.Services.WebService
         }
         finally
         {
+            if (con != null)
+            {
+                con.Close();
+            }
             con = null;
             cmd = null;
         }
@@ -1201,6 +1294,10 @@ public class Service : System.Web.Services.WebService
         }
         finally
         {
+            if (con != null)
+            {
+                con.Close();
+            }
             con = null;
             cmd = null;
             Adp = null;
@@ -1243,6 +1340,10 @@ public class Service : System.Web.Services.WebService
         }
         finally
         {
+            if (con != null)
+            {
+                con.Close();
+            }
             con = null;
             cmd = null;
         }
@@ -1283,6 +1384,10 @@ public class Service : System.Web.Services.WebService
         }
         finally
         {
+            if (con != null)
+            {
+                con.Close();
+            }
             con = null;
             cmd = null;
         }
@@ -1317,6 +1422,10 @@ public class Service : System.Web.Services.WebService
         }
         finally
         {
+            if (con != null)
+            {
+                con.Close();
+            }
             con = null;
             cmd = null;
             Adp = null;
@@ -1351,6 +1460,10 @@ public class Service : System.Web.Services.WebService
         }
         finally
         {
+            if (Conn != null)
+            {
+                Conn.Close();
+            }
             Conn = null;
             Cmd = null;
             Adp = null;
@@ -1390,6 +1503,10 @@ public class Service : System.Web.Services.WebService
         }
         finally
         {
+            if (conn != null)
+            {
+                conn.Close();
+            }
             conn = null;
             cmd = null;
         }
@@ -1500,6 +1617,10 @@ public class Service : System.Web.Services.WebService
         }
         finally
         {
+            if (Conn != null)
+            {
+                Conn.Close();
+            }
             Conn = null;
             cmd = null;
         }

@@ -21,13 +21,15 @@ public class Hl7Tests
     }
 
     [Fact]
-    public void AdtMessageIsStoredAndAnsweredAe()
+    public void AdtMessageIsStoredAndAnsweredAa()
     {
         string message = Header + "\nEVN|A01\nPID|1|PT7001^^^HOSP||Rao^Asha\nPV1|1|O";
 
         string ack = new MachineParseRawData().msgParser("ADT", "ADT", "A01", message, "analyser-14");
 
-        Assert.Equal("MSH|^~\\&|LIS|HOSP|AU480|LAB|20261214120000||ACK^A01|MSG7001|P|2.3|\rMSA|AE|MSG7001|", ack);
+        Assert.Equal("MSH|^~\\&|LIS|HOSP|AU480|LAB|20261214120000||ACK^A01|MSG7001|P|2.3|\rMSA|AA|MSG7001|Success", ack);
+        Assert.Equal("MSH|^~\\&|LIS|HOSP|AU480|LAB|20261214120000||ACK^A01|MSG7004|P|2.3|\rMSA|AA|MSG7004|Success",
+            new MachineParseRawData().msgParser("ADT", "ADT", "A01", Header.Replace("MSG7001|P|2.3|", "MSG7004|P|2.3") + "\rEVN|A01\rPID|1|PT7004\rPV1|1|O", "analyser-13"));
         Assert.Equal(new object[] { "PT7001", "A01", message },
             StandInFixture.Query("SELECT PATIENT_ID, MSG_EVENT_TYPE, ORIGINAL_MSG FROM HL7_MSG WHERE SEND_SYS_NAME = @p0", "analyser-14").Rows[0].ItemArray);
     }
@@ -55,8 +57,10 @@ public class Hl7Tests
     [Fact]
     public void ResultLineWithoutBarcodeOrValueRunsNothing()
     {
-        Assert.NotEqual("S", new MachineSDB().saveResults(Line("", "150")));
-        Assert.NotEqual("S", new MachineSDB().saveResults(Line("400002", "")));
+        MachineSDB db = new MachineSDB();
+        Assert.Equal("S", db.saveResults(Line("400003", "150")));
+        Assert.NotEqual("S", db.saveResults(Line("", "150")));
+        Assert.NotEqual("S", db.saveResults(Line("400002", "")));
         Assert.Equal(0, StandInFixture.Query("SELECT * FROM LAB_RESULTS WHERE BARCD IN (@p0, @p1)", "", "400002").Rows.Count);
     }
 }

@@ -18,7 +18,8 @@ public class ServiceTests
     [Fact]
     public void KnownMachineGetsTheConfiguredConnectionString()
     {
-        Assert.Equal("Data Source=lis-db;Initial Catalog=LIS;User ID=analyser;Password=analyser", _service.SqlConnectionString(1, "00-1A-2B"));
+        Assert.Equal("Data Source=lis-db;Initial Catalog=LIS;User ID=analyser;Password=analyser", _service.SqlConnectionString(1, "MC001"));
+        Assert.Equal("Invalid Request", _service.SqlConnectionString(1, "MC002"));
     }
 
     [Fact]
@@ -171,7 +172,7 @@ public class ServiceTests
         int session;
         string msg;
 
-        Assert.Equal("Invalid Request", _service.SqlConnectionString(99, "00-1A-2B"));
+        Assert.Equal("Invalid Request", _service.SqlConnectionString(99, "MC001"));
         Assert.Equal(1, _service.getSessionid("labuser", "wrong", "MC001", "1.0", out session, out msg));
         Assert.Equal(new object[] { 1, "Invalid password" }, new object[] { session, msg });
     }
@@ -181,6 +182,30 @@ public class ServiceTests
     {
         Assert.Throws<FormatException>(() => _service.MachineRawData("not base64!", "RAW02", 1, "AU480"));
         Assert.Equal(0, StandInFixture.Query("SELECT * FROM MACHINE_RAW_DATA WHERE MACHINE = @p0", "RAW02").Rows.Count);
+    }
+
+    [Fact]
+    public void EachCallGivesItsConnectionBack()
+    {
+        Service service = new Service();
+        int session;
+        string msg;
+        service.cStr += ";Max Pool Size=1;Connect Timeout=2";
+
+        for (int call = 0; call < 2; call++)
+        {
+            Assert.NotNull(service.machine_Settings(1));
+            Assert.True(service.getSessionid("labuser", "lab123", "MC001", "1.0", out session, out msg) > 1);
+            Assert.Equal(1, service.InsertResultlabbarcd("200009", "Asha Rao", "S001", "Lipid profile", "Cholesterol", "P001", "1",
+                "F01", "182", "POOL1", "", "", "", "", "", "", 1, "1-04"));
+            Assert.NotNull(service.GetBarcodeDetails("100001", "POOL1", 1));
+            Assert.NotNull(service.GetPatientDetails("100001", 1, "POOL1"));
+            Assert.Equal(1, service.InsertMapping("POOL1", "1", "CHOL", "Cholesterol", "P001", "1", "2", "N", "", "N", "Y", "Y", 1));
+            Assert.Equal(1, service.Addnewvalue("POOL1"));
+            Assert.NotNull(service.MappingStatus("POOL1"));
+            service.rawdata("R|1", "100001", "POOL1", "R");
+        }
+        Assert.Equal(2, StandInFixture.Query("SELECT * FROM MACHINEDATA WHERE MACHINE = @p0", "POOL1").Rows.Count);
     }
 
     [Fact]
