@@ -42,19 +42,19 @@ public class MachineParseRawData
             MessageArray = HL7Message.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None); // spliting the arrays line by line based on line 
 
             //Get MSH Segment from the Message Array
-            _msgACK = MessageArray[0].TrimStart('\n').TrimEnd('\n').TrimStart('\r').TrimEnd('\r').ToString(); //this removes extra \n or \r from the string
+            _msgACK = MessageArray[0].TrimStart('\n').TrimEnd('\n').TrimStart('\r').TrimEnd('\r'); //this removes extra \n or \r from the string
             // The third line, not the first, supplies the patient id: its third field up to the
             // first caret.
-            _mshSeg = MessageArray[2].TrimStart('\n').TrimEnd('\n').TrimStart('\r').TrimEnd('\r').ToString();//this removes extra \n or \r from the string
-            _patId = _mshSeg.Split('|')[2].Split('^')[0].ToString();
+            _mshSeg = MessageArray[2].TrimStart('\n').TrimEnd('\n').TrimStart('\r').TrimEnd('\r');//this removes extra \n or \r from the string
+            _patId = _mshSeg.Split('|')[2].Split('^')[0];
 
             //Get PID Segment
-            string[] pidSegment = MessageArray[0].TrimStart('\n').TrimEnd('\n').TrimStart('\r').TrimEnd('\r').ToString().Split('|');// no use for this time bcz patId is not neccessary
-            string[] _pidSeg = MessageArray[1].TrimStart('\n').TrimEnd('\n').TrimStart('\r').TrimEnd('\r').ToString().Split('|');
-            string[] _obxSeg = MessageArray[2].TrimStart('\n').TrimEnd('\n').TrimStart('\r').TrimEnd('\r').ToString().Split('|');
+            string[] pidSegment = MessageArray[0].TrimStart('\n').TrimEnd('\n').TrimStart('\r').TrimEnd('\r').Split('|');// no use for this time bcz patId is not neccessary
+            string[] _pidSeg = MessageArray[1].TrimStart('\n').TrimEnd('\n').TrimStart('\r').TrimEnd('\r').Split('|');
+            string[] _obxSeg = MessageArray[2].TrimStart('\n').TrimEnd('\n').TrimStart('\r').TrimEnd('\r').Split('|');
             // At least four lines are required; a shorter message throws here and is answered with
             // an AR acknowledgement built from the first line.
-            string[] _nteSeg = MessageArray[3].TrimStart('\n').TrimEnd('\n').TrimStart('\r').TrimEnd('\r').ToString().Split('|');
+            string[] _nteSeg = MessageArray[3].TrimStart('\n').TrimEnd('\n').TrimStart('\r').TrimEnd('\r').Split('|');
 
             // Save MSH ALL Message
             parseResponse = _db.SaveMsgs(HL7Message, _messageType, _eventType, _msgId, _patId, _senderIp); // saving the raw data to DB
@@ -87,10 +87,10 @@ public class MachineParseRawData
         }
         catch (Exception ex)
         {
-            _log.ErrorLog("eMethod : msgParser ", "eDesc : " + ex.Message.ToString());
+            _log.ErrorLog("eMethod : msgParser ", "eDesc : " + ex.Message);
             // If the first line is null or too short, prepareACK returns a plain error text
             // instead of an ACK.
-            _response = prepareACK(_msgACK, "AR", "Rejected : " + ex.Message.ToString());
+            _response = prepareACK(_msgACK, "AR", "Rejected : " + ex.Message);
         }
 
         return _response;
@@ -104,7 +104,7 @@ public class MachineParseRawData
         {
 
             //Get MSH Segment from the Message Array
-            string[] _mshSegment = _mshSeg.TrimStart('\n').TrimEnd('\n').ToString().Split('|'); // spliting the MSH segment from the array # statement should not split it per line.
+            string[] _mshSegment = _mshSeg.TrimStart('\n').TrimEnd('\n').Split('|'); // spliting the MSH segment from the array # statement should not split it per line.
             // Reply header swaps sender and receiver: fields 4 and 5 come before 2 and 3, and the
             // message type becomes ACK with the incoming trigger after the first caret. Field 9,
             // the control id, is echoed both in the header and in MSA. Fewer than 12 fields lands
@@ -114,8 +114,8 @@ public class MachineParseRawData
         }
         catch (Exception ex)
         {
-            _log.ErrorLog("eMethod : prepareACK ", "eDesc : " + ex.Message.ToString());
-            _retResponse = "Invalid Message Format. Not having valid MSH Segment. errorDesc : " + ex.Message.ToString();
+            _log.ErrorLog("eMethod : prepareACK ", "eDesc : " + ex.Message);
+            _retResponse = "Invalid Message Format. Not having valid MSH Segment. errorDesc : " + ex.Message;
         }
 
         return _retResponse;

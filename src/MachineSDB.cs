@@ -37,7 +37,7 @@ public class MachineSDB
         }
         catch (Exception ex)
         {
-            _log.ErrorLog("DBA : DBA : " + ex.Message.ToString());
+            _log.ErrorLog("DBA : DBA : " + ex.Message);
         }
 
     }
@@ -94,7 +94,7 @@ public class MachineSDB
                 { _sCmd.ExecuteNonQuery(); }
                 catch (Exception ex)
                 {
-                    _log.ErrorLog("eMethod : 'PR_INS_UPD_LABCD' Procedure In 'PR_INS_UPD_LABCD' : Execution Block", "eDesc : " + ex.Message.ToString());
+                    _log.ErrorLog("eMethod : 'PR_INS_UPD_LABCD' Procedure In 'PR_INS_UPD_LABCD' : Execution Block", "eDesc : " + ex.Message);
                     throw;
                 }
             }
@@ -129,8 +129,8 @@ public class MachineSDB
         }
         catch (Exception ex)
         {
-            _log.ErrorLog("eMethod : 'saveSub_ORM_O01' Procedure In 'PR_INS_HL7_ORM_O01'", "eDesc : " + ex.Message.ToString());
-            _response = ex.Message.ToString();
+            _log.ErrorLog("eMethod : 'saveSub_ORM_O01' Procedure In 'PR_INS_HL7_ORM_O01'", "eDesc : " + ex.Message);
+            _response = ex.Message;
         }
         finally
         {

@@ -22,7 +22,7 @@ public class WebServiceLogTracker
     /// <summary>
     /// BaseDirectory normally ends with a separator, which is why LogDataU is appended without one.
     /// </summary>
-    public static string LogPath = AppDomain.CurrentDomain.BaseDirectory.ToString();	
+    public static string LogPath = AppDomain.CurrentDomain.BaseDirectory;	
     private static string  sPath;
     private static string _Format;
     private static string extnsn;   

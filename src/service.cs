@@ -17,7 +17,7 @@ using System.IO;
 public class Service : System.Web.Services.WebService
 {
     WebServiceLogTracker TraceLogU = new WebServiceLogTracker();
-    public static string LogPath = AppDomain.CurrentDomain.BaseDirectory.ToString();
+    public static string LogPath = AppDomain.CurrentDomain.BaseDirectory;
     string LogPat = LogPath;
     string extnsn = ".txt";
     string TOTALDATA = "", strphoniex = "";
@@ -207,7 +207,7 @@ public class Service : System.Web.Services.WebService
     [WebMethod]
     public DataSet machine_Settings(int SNO)
     {
-        TraceLogU.ErrorLog("machine_Settings : ", Convert.ToInt32(SNO).ToString());
+        TraceLogU.ErrorLog("machine_Settings : ", SNO.ToString());
         SqlConnection con = null;
         SqlCommand cmd = null;
         SqlDataAdapter da = null;
@@ -274,7 +274,7 @@ public class Service : System.Web.Services.WebService
             ds = new DataSet();
             da = new SqlDataAdapter(cmd);
             da.Fill(ds);
-            msg = (cmd.Parameters["@OP_RETURN_MSG"].Value).ToString();
+            msg = cmd.Parameters["@OP_RETURN_MSG"].Value.ToString();
             if (msg == "")
             {
                 session = Convert.ToInt32(cmd.Parameters["@OP_SESSION_ID"].Value);
@@ -313,7 +313,7 @@ public class Service : System.Web.Services.WebService
         SqlConnection con = null;
         SqlCommand cmd = null;
         int i = 0;
-        TraceLogU.ErrorLog("getall_ids : ", Convert.ToInt32(Session).ToString());
+        TraceLogU.ErrorLog("getall_ids : ", Session.ToString());
         try
         {
             con = new SqlConnection(cStr);
@@ -335,7 +335,7 @@ public class Service : System.Web.Services.WebService
             org = Convert.ToInt32(cmd.Parameters["@OP_ORG_ID"].Value);
             loc = Convert.ToInt32(cmd.Parameters["@OP_LOC_ID"].Value);
             usr = Convert.ToInt32(cmd.Parameters["@OP_USER_ID"].Value);
-            rec = (cmd.Parameters["@OP_RECORD_STATUS"].Value).ToString();
+            rec = cmd.Parameters["@OP_RECORD_STATUS"].Value.ToString();
             i = 1;
             con.Close();
 
@@ -1206,7 +1206,7 @@ public class Service : System.Web.Services.WebService
             cmd.Parameters.AddWithValue("@IP_ANTIBIOTIC", antibiotec);
             cmd.Parameters.AddWithValue("@IP_CULTURE", culture.Replace('.', ' ').Replace(" ", "").Trim(' ').ToString());
             cmd.Parameters.AddWithValue("@IP_CARDNUMBER", cardnumber);
-            cmd.Parameters.AddWithValue("@IP_CARDTYPE", cardtype.Replace('.', ' ').Replace(' ', ' ').Trim(' ').Replace(".", "").Replace(" ", "")).ToString();
+            cmd.Parameters.AddWithValue("@IP_CARDTYPE", cardtype.Replace('.', ' ').Replace(' ', ' ').Trim(' ').Replace(".", "").Replace(" ", ""));
             cmd.Parameters.AddWithValue("@IP_ORGANISMCD", orgname);
             raws = cmd.ExecuteNonQuery();
             return raws;
@@ -1245,9 +1245,9 @@ public class Service : System.Web.Services.WebService
             cmd.Parameters.AddWithValue("@IP_BARCODE", billno.ToString());
             cmd.Parameters.AddWithValue("@IP_ANALYSERID", machine);
             cmd.Parameters.AddWithValue("@IP_CARDNUMBER", cardnumber);
-            cmd.Parameters.AddWithValue("@IP_CARDTYPE", cardtype.Replace('.', ' ').Replace(' ', ' ').Trim(' ').Replace(".", "").Replace(" ", "")).ToString();
+            cmd.Parameters.AddWithValue("@IP_CARDTYPE", cardtype.Replace('.', ' ').Replace(' ', ' ').Trim(' ').Replace(".", "").Replace(" ", ""));
             cmd.Parameters.AddWithValue("@IP_REFTYPE", reftype);
-            cmd.Parameters.AddWithValue("@IP_SESSIONID", _Session_id).ToString();
+            cmd.Parameters.AddWithValue("@IP_SESSIONID", _Session_id);
             raws = cmd.ExecuteNonQuery();
             return raws;
         }
@@ -1567,7 +1567,7 @@ public class Service : System.Web.Services.WebService
     [WebMethod,ScriptMethod(ResponseFormat=ResponseFormat.Json)]
     public string MachineRawData(string MachineRawData1, string machineid , int ProcessingLab,string MachineName)
     {
-        ErrorLog(machineid + "," + MachineName, Convert.ToInt32(ProcessingLab).ToString());
+        ErrorLog(machineid + "," + MachineName, ProcessingLab.ToString());
         string _MachineRawData = string.Empty;
 
         byte[] data = System.Convert.FromBase64String(MachineRawData1);
@@ -1792,7 +1792,7 @@ public class Service : System.Web.Services.WebService
                 str_res = str_res.Replace("*", "");
             }
             DataView dv = new DataView(DsMapping);
-            dv.RowFilter = "ANA_PARAM_CODE= '" + str_paramcd.Trim().ToString() + "' AND RESULT_STATUS = 'Y'";
+            dv.RowFilter = "ANA_PARAM_CODE= '" + str_paramcd.Trim() + "' AND RESULT_STATUS = 'Y'";
             DataTable mappingdt = new DataTable();
             mappingdt = dv.ToTable();
             if (mappingdt.Rows.Count > 0)
@@ -1817,25 +1817,25 @@ public class Service : System.Web.Services.WebService
                                 {
                                     try
                                     {
-                                        if (str_res.ToString().Contains("<") || str_res.ToString().Contains(">") ||
-                                            str_res.ToString().Contains("%") || str_res.ToString().Contains("-") ||
-                                            str_res.ToString().Contains("+") || mappingdt.Rows[k][4].ToString() == "NONE")
+                                        if (str_res.Contains("<") || str_res.Contains(">") ||
+                                            str_res.Contains("%") || str_res.Contains("-") ||
+                                            str_res.Contains("+") || mappingdt.Rows[k][4].ToString() == "NONE")
                                         {
-                                            ds.Tables[0].Rows[i]["result"] = str_res.ToString();
+                                            ds.Tables[0].Rows[i]["result"] = str_res;
                                         }
                                         else
                                         {
-                                            ds.Tables[0].Rows[i]["result"] = str_res.ToString();
+                                            ds.Tables[0].Rows[i]["result"] = str_res;
                                             if (mappingdt.Rows[k][4].ToString() == "0")
                                             {
-                                                ds.Tables[0].Rows[i]["result"] = Convert.ToDouble(str_res.ToString()) *
+                                                ds.Tables[0].Rows[i]["result"] = Convert.ToDouble(str_res) *
                                                     Convert.ToDouble(mappingdt.Rows[k][3].ToString());
 
                                                 ds.Tables[0].Rows[i]["result"] = Math.Round(Convert.ToDouble(ds.Tables[0].Rows[i]["result"])).ToString();
                                             }
                                             else if (mappingdt.Rows[k][4].ToString() == "1")
                                             {
-                                                ds.Tables[0].Rows[i]["result"] = Convert.ToDouble(str_res.ToString()) *
+                                                ds.Tables[0].Rows[i]["result"] = Convert.ToDouble(str_res) *
                                                     Convert.ToDouble(mappingdt.Rows[k][3].ToString());
                                                 String res_1 = Math.Round(Convert.ToDouble(ds.Tables[0].Rows[i]["result"]), 2).ToString();
                                                 if (res_1.EndsWith("5"))
@@ -1850,28 +1850,28 @@ public class Service : System.Web.Services.WebService
                                             }
                                             else if (mappingdt.Rows[k][4].ToString() == "2")
                                             {
-                                                ds.Tables[0].Rows[i]["result"] = Convert.ToDouble(str_res.ToString()) *
+                                                ds.Tables[0].Rows[i]["result"] = Convert.ToDouble(str_res) *
                                                     Convert.ToDouble(mappingdt.Rows[k][3].ToString());
 
                                                 ds.Tables[0].Rows[i]["result"] = Math.Round(Convert.ToDouble(ds.Tables[0].Rows[i]["result"]), 2).ToString();
                                             }
                                             else if (mappingdt.Rows[k][4].ToString() == "3")
                                             {
-                                                ds.Tables[0].Rows[i]["result"] = Convert.ToDouble(str_res.ToString()) *
+                                                ds.Tables[0].Rows[i]["result"] = Convert.ToDouble(str_res) *
                                                     Convert.ToDouble(mappingdt.Rows[k][3].ToString());
 
                                                 ds.Tables[0].Rows[i]["result"] = Math.Round(Convert.ToDouble(ds.Tables[0].Rows[i]["result"]), 3).ToString();
                                             }
                                             else if (mappingdt.Rows[k][4].ToString() == "4")
                                             {
-                                                ds.Tables[0].Rows[i]["result"] = Convert.ToDouble(str_res.ToString()) /
+                                                ds.Tables[0].Rows[i]["result"] = Convert.ToDouble(str_res) /
                                                     Convert.ToDouble(mappingdt.Rows[k][3].ToString());
 
                                                 ds.Tables[0].Rows[i]["result"] = Math.Round(Convert.ToDouble(ds.Tables[0].Rows[i]["result"])).ToString();
                                             }
                                             else if (mappingdt.Rows[k][4].ToString() == "5")
                                             {
-                                                ds.Tables[0].Rows[i]["result"] = Convert.ToDouble(str_res.ToString()) /
+                                                ds.Tables[0].Rows[i]["result"] = Convert.ToDouble(str_res) /
                                                     Convert.ToDouble(mappingdt.Rows[k][3].ToString());
 
                                                 String res_2 = Math.Round(Convert.ToDouble(ds.Tables[0].Rows[i]["result"]), 2).ToString();
@@ -1883,12 +1883,12 @@ public class Service : System.Web.Services.WebService
                                             }
                                             else if (mappingdt.Rows[k][4].ToString() == "6")
                                             {
-                                                ds.Tables[0].Rows[i]["result"] = Convert.ToDouble(str_res.ToString()) *
+                                                ds.Tables[0].Rows[i]["result"] = Convert.ToDouble(str_res) *
                                                     Convert.ToDouble(mappingdt.Rows[k][3].ToString());
                                             }
                                             else if (mappingdt.Rows[k][4].ToString() == "7")
                                             {
-                                                ds.Tables[0].Rows[i]["result"] = Convert.ToDouble(str_res.ToString()) /
+                                                ds.Tables[0].Rows[i]["result"] = Convert.ToDouble(str_res) /
                                                     Convert.ToDouble(mappingdt.Rows[k][3].ToString());
                                             }
                                             ds.Tables[0].Rows[i]["order_comment"] = order_comment;
@@ -1898,7 +1898,7 @@ public class Service : System.Web.Services.WebService
                                     }
                                     catch (Exception e1)
                                     {
-                                        ds.Tables[0].Rows[i]["result"] = str_res.ToString();
+                                        ds.Tables[0].Rows[i]["result"] = str_res;
                                         ds.Tables[0].Rows[i]["order_comment"] = order_comment;
                                         ds.Tables[0].Rows[i]["patient_comment"] = pat_commnt;
                                         ds.Tables[0].Rows[i]["result_comment"] = resu_comment;
@@ -2218,7 +2218,7 @@ public class Service : System.Web.Services.WebService
             contcmd.Parameters.AddWithValue("@IP_CONTROL_LOTNO", CONTROLNAME.ToString());
             contcmd.Parameters.AddWithValue("@IP_CONTROL_VALUE", str_recs.ToString());
             contcmd.Parameters.AddWithValue("@IP_HIMS_PARAM_CODE", HIMS_PARAM_CD.ToString());
-            contcmd.Parameters.AddWithValue("@IP_SESSION_ID", (1).ToString());
+            contcmd.Parameters.AddWithValue("@IP_SESSION_ID", "1");
             con.Open();
             contcmd.ExecuteNonQuery();
             con.Close();
