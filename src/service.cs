@@ -396,8 +396,7 @@ public class Service : System.Web.Services.WebService
             Cmd.Parameters.AddWithValue("@IP_PATIENT_COMMENT", patient_comment);
             Cmd.Parameters.AddWithValue("@IP_RESULT_COMMENT", result_comment);
             Conn.Open();
-            int rowsaffect = Cmd.ExecuteNonQuery();
-            return rowsaffect;
+            return Cmd.ExecuteNonQuery();
         }
         catch (Exception e)
         {
@@ -437,8 +436,7 @@ public class Service : System.Web.Services.WebService
             Cmd.Parameters.Add("@IP_REF_TYPE", SqlDbType.VarChar, 15).Direction = ParameterDirection.Input;
             Cmd.Parameters["@IP_REF_TYPE"].Value = reftype;
             Conn.Open();
-            int rowsaffect = Cmd.ExecuteNonQuery();
-            return rowsaffect;
+            return Cmd.ExecuteNonQuery();
         }
         catch (Exception e)
         {
@@ -479,15 +477,8 @@ public class Service : System.Web.Services.WebService
             Cmd.Parameters["@IP_SESSION_ID"].Value = Session_id;
             Adp = new SqlDataAdapter(Cmd);
             DataSet ds1 = new DataSet();
-            int Rows = Adp.Fill(ds1);
-            if (Rows > 0)
-            {
-                return ds1;
-            }
-            else
-            {
-                return ds1;
-            }
+            Adp.Fill(ds1);
+            return ds1;
 
         }
         catch (Exception e)
@@ -534,15 +525,8 @@ public class Service : System.Web.Services.WebService
             Cmd.Parameters["@IP_LabProcess_ID"].Value = ProcessingLabId;
             Adp = new SqlDataAdapter(Cmd);
             DataSet ds1 = new DataSet();
-            int Rows = Adp.Fill(ds1);
-            if (Rows > 0)
-            {
-                return ds1;
-            }
-            else
-            {
-                return ds1;
-            }
+            Adp.Fill(ds1);
+            return ds1;
 
         }
         catch (Exception e)
@@ -669,8 +653,7 @@ public class Service : System.Web.Services.WebService
             Adp.Fill(ds1);
             if (ds1.Tables[0].Rows.Count > 0)
             {
-                int count = Convert.ToInt32(ds1.Tables[0].Rows[0]["count"]);
-                return count;
+                return Convert.ToInt32(ds1.Tables[0].Rows[0]["count"]);
             }
             else
             {
@@ -749,8 +732,7 @@ public class Service : System.Web.Services.WebService
             SqlDataReader reader = Cmd.ExecuteReader();
             if (reader.Read())
             {
-                int rwcnt = Convert.ToInt32(reader[0]);
-                return rwcnt;
+                return Convert.ToInt32(reader[0]);
             }
             else
             {
@@ -1285,7 +1267,7 @@ public class Service : System.Web.Services.WebService
             cmd.Parameters.AddWithValue("@IP_MACHINE_ID", _Machine_id.ToString());
             Adp = new SqlDataAdapter(cmd);
             DataSet ds = new DataSet();
-            int Rows = Adp.Fill(ds);
+            Adp.Fill(ds);
             return ds;
         }
         catch (Exception e)
@@ -1330,8 +1312,7 @@ public class Service : System.Web.Services.WebService
             cmd.Parameters["@IP_Username"].Value = machine;
             cmd.Parameters.Add("@IP_Password", SqlDbType.VarChar, 1000).Direction = ParameterDirection.Input;
             cmd.Parameters["@IP_Password"].Value = machine;
-            int row_count = cmd.ExecuteNonQuery();
-            return row_count;
+            return cmd.ExecuteNonQuery();
 
         }
         catch (Exception e1)
@@ -1375,8 +1356,7 @@ public class Service : System.Web.Services.WebService
             cmd.Parameters["@IP_Username"].Value = machine;
             cmd.Parameters.Add("@IP_Password", SqlDbType.VarChar, 1000).Direction = ParameterDirection.Input;
             cmd.Parameters["@IP_Password"].Value = machine;
-            int row_count = cmd.ExecuteNonQuery();
-            return row_count;
+            return cmd.ExecuteNonQuery();
         }
         catch (Exception e1)
         {
@@ -1793,8 +1773,7 @@ public class Service : System.Web.Services.WebService
             }
             DataView dv = new DataView(DsMapping);
             dv.RowFilter = "ANA_PARAM_CODE= '" + str_paramcd.Trim() + "' AND RESULT_STATUS = 'Y'";
-            DataTable mappingdt = new DataTable();
-            mappingdt = dv.ToTable();
+            DataTable mappingdt = dv.ToTable();
             if (mappingdt.Rows.Count > 0)
             {
                 if (ds.Tables[0].Rows.Count > 0)
@@ -1971,7 +1950,6 @@ public class Service : System.Web.Services.WebService
                 SqlConnection Conn = new SqlConnection(cStr);
                 SqlCommand Cmd = new SqlCommand("PR_INS_LABCD1");
                 Cmd.Connection = Conn;
-                DataSet ds1 = new DataSet();
                 Cmd.CommandType = CommandType.StoredProcedure;
                 Cmd.Parameters.AddWithValue("@IP_BARCD", billno.Trim());
                 Cmd.Parameters.AddWithValue("@IP_MACHINE", machine.Trim());
@@ -1979,7 +1957,7 @@ public class Service : System.Web.Services.WebService
                 Cmd.Parameters.AddWithValue("@IP_SESSION_ID", 1);
                 Cmd.Parameters.AddWithValue("@IP_REF_TYPE", reftype);
                 Conn.Open();
-                int insertData = Cmd.ExecuteNonQuery();
+                Cmd.ExecuteNonQuery();
             }
         }
         catch (Exception e)
@@ -2079,8 +2057,7 @@ public class Service : System.Web.Services.WebService
             {
                 DataView mappingDv = new DataView(DsMapping);
                 mappingDv.RowFilter = "HIMS_PARAM_CODE='" + ds_or.Rows[i][4].ToString() + "'" + "AND TEST_STATUS = 'Y'";
-                DataTable mappingDt = new DataTable();
-                mappingDt = mappingDv.ToTable();
+                DataTable mappingDt = mappingDv.ToTable();
                 if (mappingDt.Rows.Count > 0)
                 {
                     if (Machine_Type == ("OlympusAU400"))
