@@ -29,7 +29,7 @@ public class MachineParseRawData
     public string msgParser(string _msgId, string _messageType, string _eventType, string Message, string _senderIp)
     {
         string _msgACK = null;
-        string _mshSeg = null;
+        string _patSeg = null;
         string _response = string.Empty;
         string _patId = string.Empty;
         string _ackMsg = string.Empty;
@@ -45,11 +45,11 @@ public class MachineParseRawData
             _msgACK = MessageArray[0].TrimStart('\n').TrimEnd('\n').TrimStart('\r').TrimEnd('\r'); //this removes extra \n or \r from the string
             // The third line, not the first, supplies the patient id: its third field up to the
             // first caret.
-            _mshSeg = MessageArray[2].TrimStart('\n').TrimEnd('\n').TrimStart('\r').TrimEnd('\r');//this removes extra \n or \r from the string
-            _patId = _mshSeg.Split('|')[2].Split('^')[0];
+            _patSeg = MessageArray[2].TrimStart('\n').TrimEnd('\n').TrimStart('\r').TrimEnd('\r');//this removes extra \n or \r from the string
+            _patId = _patSeg.Split('|')[2].Split('^')[0];
 
             //Get PID Segment
-            string[] pidSegment = MessageArray[0].TrimStart('\n').TrimEnd('\n').TrimStart('\r').TrimEnd('\r').Split('|');// no use for this time bcz patId is not neccessary
+            string[] mshSegment = MessageArray[0].TrimStart('\n').TrimEnd('\n').TrimStart('\r').TrimEnd('\r').Split('|');// no use for this time bcz patId is not neccessary
             string[] _pidSeg = MessageArray[1].TrimStart('\n').TrimEnd('\n').TrimStart('\r').TrimEnd('\r').Split('|');
             string[] _obxSeg = MessageArray[2].TrimStart('\n').TrimEnd('\n').TrimStart('\r').TrimEnd('\r').Split('|');
             // At least four lines are required; a shorter message throws here and is answered with
